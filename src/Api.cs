@@ -113,6 +113,23 @@ namespace SolteVan
         }
 
         /// <summary>
+        /// GET /nic/update (dyndns2): die Textantwort des Servers, z. B. "good 203.0.113.7".
+        /// </summary>
+        public static string Update(Config c, string myip)
+        {
+            HttpResult r = Http.Get(c.Server, "/nic/update?hostname=" + Uri.EscapeDataString(c.Hostname)
+                + "&myip=" + Uri.EscapeDataString(myip).Replace("%2C", ","), c.Username, c.Password);
+            Expect(r, 200);
+            return r.Body;
+        }
+
+        /// <summary>GET /nic/certificate → fullchain, privkey, pfx (base64 PKCS#12), valid_until.</summary>
+        public static Dictionary<string, object> Certificate(Config c)
+        {
+            return Expect(Http.Get(c.Server, "/nic/certificate", c.Username, c.Password), 200);
+        }
+
+        /// <summary>
         /// HA-Manifest von /ha/manifest2.json (öffentlich, ohne Login); bei 404 /ha/manifest.json.
         /// </summary>
         public static Dictionary<string, object> HaManifest()
