@@ -1,0 +1,2 @@
+"""Placeholder of the soltevan integration, served by the server stand-in."""
+DOMAIN = "soltevan"
