@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -72,7 +71,7 @@ namespace SolteVan
 
         public static void InstallOrUpdate()
         {
-            string exe = Assembly.GetEntryAssembly().Location;
+            string exe = typeof(Installer).Assembly.Location;
             string bin = "binPath= \"\\\"" + exe + "\\\" /service\" start= auto";
             if (IsServiceInstalled())
             {

@@ -21,6 +21,7 @@ namespace SolteVan
         private Label capCert, valCert;
         private LinkLabel lnkStatus, lnkUpdate;
         private string registerPage = Const.RegisterUrl;
+        private string updatePage = Const.RegisterUrl;
         private readonly ToolTip tip = new ToolTip();
         private readonly System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
         private static readonly System.Text.RegularExpressions.Regex AnyLabel =
@@ -136,7 +137,7 @@ namespace SolteVan
             lnkUpdate.Visible = false;
             lnkUpdate.LinkClicked += delegate
             {
-                if (!OpenWebPage(registerPage))
+                if (!OpenWebPage(updatePage))
                     Info("Bitte im Browser " + Const.RegisterUrl + " öffnen.");
             };
             Controls.Add(lnkUpdate);
@@ -555,7 +556,7 @@ namespace SolteVan
                         // The download page from the server is only taken over if
                         // Util.IsOwnWebPage accepts it. Otherwise the link keeps the previous
                         // page.
-                        if (Util.IsOwnWebPage(page, out uri)) registerPage = uri.AbsoluteUri;
+                        if (Util.IsOwnWebPage(page, out uri)) updatePage = uri.AbsoluteUri;
                         lnkUpdate.Text = "Neue Version " + latest + " verfügbar – herunterladen";
                         lnkUpdate.Visible = true;
                         Util.Log("Neue Version des Clients verfügbar: " + latest);

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using SolteVan;
+using Xunit;
+
+/// <summary>The service jobs through the sc.exe stand-in (stubs/bin) and mono-service.</summary>
+[Collection("data folder")]
+public class InstallerTests
+{
+    static InstallerTests()
+    {
+        string bin = Path.GetFullPath("../../../../stubs/bin");
+        if (!Environment.GetEnvironmentVariable("PATH").StartsWith(bin))
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    [Fact]
+    public void ServiceIsInstalledRestartedAndRemoved()
+    {
+        using (new KeptDataFolder())
+        {
+            try
+            {
+                Installer.InstallOrUpdate();
+                Assert.Equal("läuft", Installer.ServiceStateText());
+                Installer.InstallOrUpdate();   // an existing service is reconfigured
+                Installer.RestartService();
+                Assert.Equal("läuft", Installer.ServiceStateText());
+            }
+            finally { Installer.RemoveService(); }
+            Assert.False(Installer.IsServiceInstalled());
+            Assert.Equal("nicht eingerichtet", Installer.ServiceStateText());
+        }
+    }
+
+    [Fact]
+    public void SilentInstallSavesOnlyAValidAccount()
+    {
+        using (new KeptDataFolder())
+        {
+            new Config { Server = "https://localhost:8443" }.Save();
+            string[] args = { "/install", "/hostname:kunde1.ddns.example", "/user:kunde1.ddns.example", "/password:" };
+            args[3] = "/password:falsch-falsch";
+            Assert.Equal(1, Program.SilentInstall(args));
+            Assert.Equal("", Config.Load().Hostname);
+            Assert.False(Installer.IsServiceInstalled());
+
+            args[3] = "/password:Sommer-Garten-42";
+            try
+            {
+                Assert.Equal(0, Program.SilentInstall(args));
+                Config c = Config.Load();
+                Assert.Equal("pc", c.Mode);
+                Assert.Equal("kunde1.ddns.example", c.Hostname);
+                Assert.Equal("läuft", Installer.ServiceStateText());
+            }
+            finally { Installer.RemoveService(); }
+        }
+    }
+}
