@@ -24,7 +24,7 @@ namespace SolteVan
             SuspendLayout();
 
             Label intro = AddLabel("Ohne dieses Programm: Home Assistant lädt die Integration mit einem " +
-                "Skript selbst – per HTTPS von dyndns-service.example. Alle Schritte erledigst du in der Oberfläche von Home Assistant:",
+                "Skript selbst – per HTTPS von ddns-service.example. Alle Schritte erledigst du in der Oberfläche von Home Assistant:",
                 20, 66, 560, 50);
             intro.ForeColor = Theme.Soft;
 

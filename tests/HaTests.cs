@@ -66,6 +66,7 @@ public class HaTests
                 Dictionary<string, object> ev = ws.NextEvent(100);
                 Assert.Equal(url, Json.Str(Json.Obj(Json.Obj(ev, "event"), "data"), "url"));
                 Assert.Contains("\"soltevan\"", File.ReadAllText(Path.Combine(configDir, "test", "m.json")));
+                Directory.Delete(Path.Combine(configDir, "test"), true);
                 var e = Assert.Throws<HaError>(() => ws.Command(Json.D("type", "call_service", "domain", "x", "service", "y"), 5000));
                 Assert.Contains("service_not_found", e.Message);
             }
