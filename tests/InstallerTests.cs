@@ -53,8 +53,33 @@ public class InstallerTests
                 Assert.Equal("pc", c.Mode);
                 Assert.Equal("kunde1.ddns.example", c.Hostname);
                 Assert.Equal("läuft", Installer.ServiceStateText());
+                // Only the service's own, unforced round can find the address unchanged.
+                for (int i = 0; i < 100 && !File.ReadAllText(Const.LogFile).Contains("Adresse unverändert"); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Contains("Adresse unverändert (127.0.0.1)", File.ReadAllText(Const.LogFile));
             }
             finally { Installer.RemoveService(); }
+        }
+    }
+
+    [Fact]
+    public void MainWindowShowsTheStoredAccountAndTheStatusFile()
+    {
+        using (new KeptDataFolder())
+        {
+            new Config { Server = "https://localhost:8443", Hostname = "kunde1.ddns.example",
+                Username = "kunde1.ddns.example", Password = "Sommer-Garten-42", Mode = "pc" }.Save();
+            File.WriteAllText(Const.StatusFile, "PublicIPv4=203.0.113.7\r\nLastMessage=Adresse gemeldet.\r\nLastOk=1\r\n");
+            using (var f = new MainForm())
+            {
+                var texts = new System.Collections.Generic.List<string>();
+                foreach (System.Windows.Forms.Control c in f.Controls) texts.Add(c.Text);
+                Assert.Contains("kunde1", texts);
+                Assert.Contains("Speichern und Dienst starten", texts);
+                Assert.Contains("203.0.113.7", texts);
+                Assert.Contains("nicht eingerichtet", texts);
+                Assert.Contains("wird nicht abgeholt", texts);
+            }
         }
     }
 }
