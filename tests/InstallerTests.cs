@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using SolteVan;
 using Xunit;
 
@@ -59,6 +60,32 @@ public class InstallerTests
                 Assert.Contains("Adresse unverändert (127.0.0.1)", File.ReadAllText(Const.LogFile));
             }
             finally { Installer.RemoveService(); }
+        }
+    }
+
+    static int StoredCertificates(string hostname)
+    {
+        var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadOnly);
+        int n = store.Certificates.Find(X509FindType.FindBySubjectName, hostname, false).Count;
+        store.Close();
+        return n;
+    }
+
+    [Fact]
+    public void UninstallRemovesTheImportedCertificateAndTheData()
+    {
+        using (new KeptDataFolder())
+        {
+            var c = new Config { Server = "https://localhost:8443", Hostname = "kunde1.ddns.example",
+                Username = "kunde1.ddns.example", Password = "Sommer-Garten-42", Mode = "pc", CertEnabled = true, CertStore = true };
+            c.Save();
+            Engine.CertCycle(c);
+            Engine.CertCycle(c);   // the same name again replaces, never adds
+            Assert.Equal(1, StoredCertificates(c.Hostname));
+            Installer.Uninstall();
+            Assert.Equal(0, StoredCertificates(c.Hostname));
+            Assert.False(Directory.Exists(Const.DataDir));
         }
     }
 
