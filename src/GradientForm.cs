@@ -53,10 +53,8 @@ namespace SolteVan
         public string HeaderTitle = "", HeaderSub = "";
         public bool BigHeader;
         public int StopPos = 118;
-        public Color StopCol = Hex("#24507f");
+        public Color StopCol = Theme.Hex("#24507f");
         public readonly List<Frame> Frames = new List<Frame>();
-
-        private static Color Hex(string s) { return Theme.Hex(s); }
 
         public GradientForm()
         {
@@ -91,7 +89,7 @@ namespace SolteVan
             bool dark = Dark(f.Bounds.Y);
             Rectangle r = f.Bounds;
             using (var font = new Font(Font, f.Bold ? FontStyle.Bold : FontStyle.Regular))
-            using (var pen = new Pen(dark ? Color.FromArgb(120, 255, 255, 255) : Hex("#c3ccd6")))
+            using (var pen = new Pen(dark ? Color.FromArgb(120, 255, 255, 255) : Theme.Hex("#c3ccd6")))
             {
                 Size text = TextRenderer.MeasureText(g, f.Caption, font);
                 int top = r.Y + text.Height / 2;
