@@ -147,7 +147,6 @@ IResult Manifest() => Results.Json(new
         .Select(f => new { path = Path.GetRelativePath(integration, f).Replace('\\', '/') }),
 });
 app.MapGet("/ha/manifest2.json", Manifest);
-app.MapGet("/ha/manifest.json", Manifest);
 
 // Written in two parts without a length, so the answer goes out chunked.
 app.MapGet("/ha/install-script.yaml", async (HttpContext ctx) =>
