@@ -206,14 +206,18 @@ namespace SolteVan {
         readonly ClientWebSocket ws = new ClientWebSocket();
         readonly Queue<Dictionary<string, object>> events = new Queue<Dictionary<string, object>>();
         int nextId = 1;
+        // A receive that NextEvent stopped waiting for. It is not cancelled, since a cancelled
+        // receive aborts the socket; the next Receive takes up its result from buf.
+        System.Threading.Tasks.Task<WebSocketReceiveResult> pending;
+        readonly byte[] buf = new byte[16384];
 
         /// <summary>
         /// Blocks on the task. A cancellation from the timeout becomes a timeout HaError; any other
         /// fault becomes a connection error.
         /// </summary>
-        static T Wait<T>(System.Threading.Tasks.Task<T> t) {
-            try { return t.Result; }
-            catch (AggregateException ex) {
+        static T Wait<T>(System.Threading.Tasks.Task<T> t, CancellationToken token) {
+            try { t.Wait(token); return t.Result; }
+            catch (Exception ex) {
                 Exception e = ex.GetBaseException();
                 if (e is OperationCanceledException) throw new HaError("Home Assistant antwortet nicht (Zeitüberschreitung).");
                 throw new HaError("Verbindung zu Home Assistant unterbrochen (" + e.Message + ").");
@@ -250,10 +254,10 @@ namespace SolteVan {
             // At least 1 s. The timeout covers the whole message across all its fragments.
             using (CancellationTokenSource cts = new CancellationTokenSource(Math.Max(1000, timeoutMs)))
             using (MemoryStream ms = new MemoryStream()) {
-                byte[] buf = new byte[16384];
                 WebSocketReceiveResult res;
                 do {
-                    res = Wait(ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token));
+                    res = Wait(pending ?? ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token), cts.Token);
+                    pending = null;
                     if (res.MessageType == WebSocketMessageType.Close) throw new HaError("Home Assistant hat die Verbindung beendet.");
                     ms.Write(buf, 0, res.Count);
                     // Messages over 8 MiB are refused.
@@ -301,6 +305,10 @@ namespace SolteVan {
             for (;;) {
                 int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
                 if (left <= 0) return null;
+                // The first fragment is awaited without cancelling it, so a timeout leaves the
+                // socket open.
+                if (pending == null) pending = ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+                if (System.Threading.Tasks.Task.WaitAny(new System.Threading.Tasks.Task[] { pending }, left) < 0) return null;
                 Dictionary<string, object> m = Receive(left);
                 // Non-event messages are discarded while waiting.
                 if (Json.Str(m, "type") == "event") return m;

@@ -67,6 +67,7 @@ public class HaTests
                 Assert.Equal(url, Json.Str(Json.Obj(Json.Obj(ev, "event"), "data"), "url"));
                 Assert.Contains("\"soltevan\"", File.ReadAllText(Path.Combine(configDir, "test", "m.json")));
                 Directory.Delete(Path.Combine(configDir, "test"), true);
+                Assert.Null(ws.NextEvent(300));   // no event in time: null, and the socket stays usable
                 var e = Assert.Throws<HaError>(() => ws.Command(Json.D("type", "call_service", "domain", "x", "service", "y"), 5000));
                 Assert.Contains("service_not_found", e.Message);
             }
