@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using SolteVan;
 using Xunit;
 
@@ -107,6 +108,42 @@ public class InstallerTests
                 Assert.Contains("nicht eingerichtet", texts);
                 Assert.Contains("wird nicht abgeholt", texts);
             }
+        }
+    }
+
+    [Fact]
+    public void RegistrationStaysOnItsPageOnceANewVersionIsShown()
+    {
+        using (new KeptDataFolder())
+        {
+            new Config { Server = "https://localhost:8443" }.Save();
+            string opened = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("STUB_OPENED", opened);
+            using (var f = new MainForm())
+            using (var closer = new Timer { Interval = 300 })
+            {
+                f.Show();
+                Control register = null, update = null;
+                for (int i = 0; i < 100 && (update == null || !update.Visible); i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                    foreach (Control c in f.Controls)
+                    {
+                        if (c.Text == "Konto erstellen …") register = c;
+                        if (c.Text.StartsWith("Neue Version 4.5.0")) update = c;
+                    }
+                }
+                Assert.True(update.Visible);
+                // Closes the message box that follows the click.
+                closer.Tick += delegate { if (Application.OpenForms.Count > 1) Application.OpenForms[1].Close(); };
+                closer.Start();
+                ((Button)register).PerformClick();
+            }
+            for (int i = 0; i < 100 && new FileInfo(opened).Length == 0; i++) System.Threading.Thread.Sleep(50);
+            Assert.Equal("explorer.exe " + Const.RegisterUrl, File.ReadAllText(opened).Trim());
+            File.Delete(opened);
+            Environment.SetEnvironmentVariable("STUB_OPENED", null);
         }
     }
 }
