@@ -52,8 +52,8 @@ namespace SolteVan {
             // The checks run in a fixed order: current password present, length, repeat matches,
             // differs from old. Each stops at the first failure and focuses the box concerned.
             if (oldPw.Length == 0) { Error("Bitte das aktuelle Passwort eingeben."); txtOld.Focus(); return; }
-            if (newPw.Length < 10) {
-                Error("Das neue Passwort muss mindestens " + 10 + " Zeichen lang sein.");
+            if (newPw.Length < Config.MinPasswordLength) {
+                Error("Das neue Passwort muss mindestens " + Config.MinPasswordLength + " Zeichen lang sein.");
                 txtNew.Focus(); return;
             }
             if (newPw != txtNew2.Text) { Error("Die beiden neuen Passwörter stimmen nicht überein."); txtNew2.Focus(); return; }
