@@ -656,7 +656,7 @@ namespace SolteVan
 
             // Advanced options, and with them the "server" field, are requested only when the
             // configured server differs from the default.
-            bool customServer = !string.Equals(cfg.Server.TrimEnd('/'), "https://ddns-service.example:8443", StringComparison.OrdinalIgnoreCase);
+            bool customServer = !string.Equals(cfg.Server.TrimEnd('/'), Const.DefaultServer, StringComparison.OrdinalIgnoreCase);
             HaResponse r = null;
             // Right after the restart the integration may not be loaded yet. Up to six tries 5 s
             // apart (about 30 s) are made.
