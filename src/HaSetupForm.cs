@@ -367,7 +367,7 @@ namespace SolteVan
 
                     // 3) Home Assistant downloads the integration files itself.
                     Log("Home Assistant lädt " + files.Count + " Dateien von ddns-service.example …");
-                    var downloaded = new Dictionary<string, string>();
+                    var remaining = new Dictionary<string, string>();
                     foreach (var path in files)
                     {
                         int slash = path.LastIndexOf('/');
@@ -380,7 +380,7 @@ namespace SolteVan
                         var url = cfg.Server.TrimEnd('/') + "/ha/files/" + path;
                         // Keyed by URL, because the completion and failure events identify a
                         // download only by its url.
-                        downloaded[url] = path;
+                        remaining[url] = path;
                         try
                         {
                             ws.Command(Json.D("type", "call_service", "domain", "downloader", "service", "download_file",
@@ -403,7 +403,7 @@ namespace SolteVan
                     // One shared 120-second budget covers all outstanding files, not 120 seconds
                     // per file.
                     var until = DateTime.UtcNow.AddSeconds(120);
-                    while (downloaded.Count > 0)
+                    while (remaining.Count > 0)
                     {
                         int left = (int)(until - DateTime.UtcNow).TotalMilliseconds;
                         // An expired budget is treated like a missing event and ends in the error
@@ -411,19 +411,19 @@ namespace SolteVan
                         var msg = left > 0 ? ws.NextEvent(left) : null;
                         if (msg == null)
                         {
-                            throw new HaError("Home Assistant hat nicht alle Dateien geladen (" + downloaded.Count + " fehlen).");
+                            throw new HaError("Home Assistant hat nicht alle Dateien geladen (" + remaining.Count + " fehlen).");
                         }
                         var ev = Json.Obj(msg, "event");
                         var type = Json.Str(ev, "event_type");
                         var url = Json.Str(Json.Obj(ev, "data"), "url");
                         // Events for URLs this run did not request are ignored.
-                        if (downloaded.ContainsKey(url))
+                        if (remaining.ContainsKey(url))
                         {
                             if (type == "downloader_download_failed")
                             {
-                                throw new HaError(ServerUnreachable(downloaded[url] + " konnte nicht geladen werden."));
+                                throw new HaError(ServerUnreachable(remaining[url] + " konnte nicht geladen werden."));
                             }
-                            downloaded.Remove(url);
+                            remaining.Remove(url);
                         }
                     }
                     Log(files.Count + " Dateien geladen.");
