@@ -24,7 +24,7 @@ namespace SolteVan
         private string updatePage = Const.RegisterUrl;
         private readonly ToolTip tip = new ToolTip();
         private readonly System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
-        private static readonly System.Text.RegularExpressions.Regex AnyLabel =
+        private static readonly System.Text.RegularExpressions.Regex ValidLabel =
             new System.Text.RegularExpressions.Regex("^[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         private ServerStatus serverStatus;
@@ -232,7 +232,7 @@ namespace SolteVan
                     "soltevan", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
-            if (!AnyLabel.IsMatch(host) || host.Length > 63)
+            if (!ValidLabel.IsMatch(host) || host.Length > 63)
             {
                 MessageBox.Show(this, "Der Domainname darf nur a–z, 0–9 und Bindestriche enthalten.",
                     "soltevan", MessageBoxButtons.OK, MessageBoxIcon.Warning);
