@@ -82,7 +82,7 @@ namespace SolteVan
         /// <summary>Passwort des Zugangs ändern (POST /nic/password).</summary>
         public static void ChangePassword(string user, string oldPassword, string newPassword)
         {
-            var form = new System.Collections.Generic.Dictionary<string, string>();
+            var form = new Dictionary<string, string>();
             form["new_password"] = newPassword;
             Expect(Http.PostForm(Server, "/nic/password", user, oldPassword, form), 200);
         }

@@ -123,7 +123,7 @@ namespace SolteVan
         /// </summary>
         private T OnUi<T>(Func<T> f)
         {
-            return (T)Invoke(new Func<T>(f));
+            return (T)Invoke(f);
         }
 
         // ------------------------------------------------------------------

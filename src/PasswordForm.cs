@@ -42,7 +42,7 @@ namespace SolteVan {
             ResumeLayout(false);
             // When a current password was passed in, focus starts in the first new-password box,
             // since the old one is already filled.
-            Shown += delegate { (txtOld.Text.Length > 0 ? (Control)txtNew : txtOld).Focus(); };
+            Shown += delegate { (txtOld.Text.Length > 0 ? txtNew : txtOld).Focus(); };
         }
 
         void Change() {

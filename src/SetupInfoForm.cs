@@ -22,9 +22,7 @@ namespace SolteVan {
             // Trailing slashes are removed so appended paths like "/nic/update" do not produce a
             // double slash.
             server = c.Server.TrimEnd('/');
-            string hp;
-            try { hp = new Uri(server).Authority; } catch (Exception) { hp = server; }
-            hostPort = hp;
+            try { hostPort = new Uri(server).Authority; } catch (Exception) { hostPort = server; }
 
             HeaderTitle = "Konfiguration für andere Geräte"; HeaderSub = fq;
             Text = "soltevan – Konfiguration für andere Geräte";
