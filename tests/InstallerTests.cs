@@ -41,8 +41,7 @@ public class InstallerTests
         using (new KeptDataFolder())
         {
             new Config { Server = "https://localhost:8443" }.Save();
-            string[] args = { "/install", "/hostname:kunde1.ddns.example", "/user:kunde1.ddns.example", "/password:" };
-            args[3] = "/password:falsch-falsch";
+            string[] args = { "/install", "/hostname:kunde1.ddns.example", "/user:kunde1.ddns.example", "/password:falsch-falsch" };
             Assert.Equal(1, Program.SilentInstall(args));
             Assert.Equal("", Config.Load().Hostname);
             Assert.False(Installer.IsServiceInstalled());
@@ -101,7 +100,7 @@ public class InstallerTests
             using (var f = new MainForm())
             {
                 var texts = new System.Collections.Generic.List<string>();
-                foreach (System.Windows.Forms.Control c in f.Controls) texts.Add(c.Text);
+                foreach (Control c in f.Controls) texts.Add(c.Text);
                 Assert.Contains("kunde1", texts);
                 Assert.Contains("Speichern und Dienst starten", texts);
                 Assert.Contains("203.0.113.7", texts);
